@@ -171,7 +171,7 @@ internal sealed class WorkshopTutorialUI {
             _step == Step.Timer || _step == Step.Bowls ||
             _step == Step.Links || _step == Step.Requirements ||
             _step == Step.Scissors || _step == Step.Finish);
-        var nextLabel = ((UnityEngine.Component)_next).GetComponentInChildren<TMPro.TMP_Text>();
+        var nextLabel = ((UnityEngine.Component)_next).GetComponentInChildren<TMPro.TMP_Text>(true);
         // The label is reset on every refresh because Finish replaces it.
         nextLabel.text = "Дальше";
         switch (_step) {
