@@ -272,9 +272,9 @@ internal sealed class WorkshopSewingUI
         _hole = uv;
         _ropeReady = false;
         _pull = 1f;
-        // A finished seam frees the needle and shows the "secured" hint for one second of Tick
+        // A finished seam puts the needle back and shows the "secured" hint for one second of Tick
         // time.
-        if (_pair.Complete) { ResetNeedle(); _knotted = 1f; }
+        if (_pair.Complete) { SelectTool(Tool.Hand); _knotted = 1f; }
         _changed();
     }
 

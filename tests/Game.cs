@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -37,6 +38,14 @@ public sealed class Game : IDisposable
         Resources.Folder = folder;
         try { return Resources.Load<WorkshopOrdersSO>("Book"); }
         finally { Resources.Folder = shipped; }
+    }
+
+    /// <summary>The shipped order book's JSON with its orders changed.</summary>
+    public static string ShippedBook(Action<JsonArray> change)
+    {
+        JsonNode book = JsonNode.Parse(File.ReadAllText(Path.Combine(Resources.Folder, "WorkshopOrders.json")));
+        change(book["_orders"].AsArray());
+        return book.ToJsonString();
     }
 
     public string Output => _output.ToString();
@@ -103,7 +112,6 @@ public sealed class Game : IDisposable
     {
         if (Screen.Contains("\nИгла с нитью [")) Click("Игла с нитью");
         foreach (string slot in new[] { first, second, first, second }) Click(At(slot));
-        Click(new Vector2(1300f, 1000f), "right");
     }
 
     public void Dispose()
