@@ -75,6 +75,23 @@ public sealed class Game : IDisposable
         return new Vector2((Value(1) + Value(3)) / 2f, (Value(2) + Value(4)) / 2f);
     }
 
+    /// <summary>A point where the pointer takes this loose part and not another lying over it, else its centre.</summary>
+    public Vector2 Grab(string sprite)
+    {
+        var image = UnityEngine.UI.CanvasUpdate.Drawn().OfType<UnityEngine.UI.Image>().Last(i => i.sprite && i.sprite.name == sprite);
+        var corners = new Vector3[4];
+        image.rectTransform.GetWorldCorners(corners);
+        for (int step = 0; step < 81; step++)
+        {
+            var point = Vector2.Lerp(corners[0], corners[2], 0.5f) + Vector2.Scale(
+                new Vector2((step % 9 - 4) / 10f, (step / 9 - 4) / 10f), (Vector2)(corners[2] - corners[0]));
+            var hit = UnityEngine.EventSystems.EventSystem.RaycastAll(point);
+            for (Transform at = image.transform; at != null; at = at.parent)
+                if (hit && at == hit.transform) return point;
+        }
+        return At(sprite);
+    }
+
     public void Start()
     {
         Click("Начать");
@@ -90,7 +107,7 @@ public sealed class Game : IDisposable
     public void Drag(string part, string target, bool fit = false, float correctAngle = 0f)
     {
         Vector2 to = At(target);
-        Do(Move(At(part)), "down left", Move(to));
+        Do(Move(Grab(part)), "down left", Move(to));
         if (fit)
         {
             var ghost = (WorkshopIllustrationUI)Field(Scene.Workshop, "_ghost");

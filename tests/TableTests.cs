@@ -25,14 +25,14 @@ public sealed class TableTests
         Assert.Equal("Левая голень бродяги", game.Round.PartAt(13).Title);
         Assert.True(game.At("torso_sack").x < 540f);
         // Click a part, then a target; then click the table with a part selected.
-        game.Click(game.At("torso_sack"));
+        game.Click(game.Grab("torso_sack"));
         game.Click("Гнездо 1");
         Assert.Equal("Торс в мешковине", game.Round.PartAt(1).Title);
-        game.Click(game.At("wings_bat"));
+        game.Click(game.Grab("wings_bat"));
         game.Click(new Vector2(280f, 535f));
         Assert.True(Vector2.Distance(new Vector2(280f, 535f), game.At("wings_bat")) < 1.5f);
         // A dragged piece lands where its ghost was, kept inside the table.
-        game.Do(Game.Move(game.At("horns_goat")), "down left", "move 30 1055", "up left");
+        game.Do(Game.Move(game.Grab("horns_goat")), "down left", "move 30 1055", "up left");
         Vector2 horns = game.At("horns_goat");
         Assert.InRange(horns.x, 65f, 90f);
         Assert.InRange(horns.y, 990f, 1015f);
@@ -47,20 +47,20 @@ public sealed class TableTests
     {
         using var game = Started();
         float Selected() => (float)Game.Field(game.Scene.Workshop, "_selectedAngle");
-        game.Click(game.At("torso_sack"));
+        game.Click(game.Grab("torso_sack"));
         float before = Selected();
         game.Do("down right", "wait 0.5", "up right");
         Assert.InRange(Mathf.DeltaAngle(Selected(), before), 61f, 63f);
         // Gripped with the right button, a piece that is not selected turns too.
-        game.Click(game.At("torso_sack"));
+        game.Click(game.Grab("torso_sack"));
         var loose = (System.Collections.Generic.List<WorkshopPlaceUI>)Game.Field(game.Scene.Workshop, "_loose");
         Transform wings = loose.First(view => game.Round.PartAt(view.Place)?.Title == "Крылья нетопыря").transform;
         before = wings.eulerAngles.z;
-        game.Do(Game.Move(game.At("wings_bat")), "down right", "wait 0.25", "up right");
+        game.Do(Game.Move(game.Grab("wings_bat")), "down right", "wait 0.25", "up right");
         Assert.InRange(Mathf.DeltaAngle(wings.eulerAngles.z, before), 31f, 33f);
         // Dragged over its slot: red while it would not fit, green once turned to fit.
         var ghost = (WorkshopIllustrationUI)Game.Field(game.Scene.Workshop, "_ghost");
-        game.Do(Game.Move(game.At("torso_sack")), "down left", Game.Move(game.At("Гнездо 1")));
+        game.Do(Game.Move(game.Grab("torso_sack")), "down left", Game.Move(game.At("Гнездо 1")));
         if (Mathf.Abs(Mathf.DeltaAngle(0f, ghost.rectTransform.eulerAngles.z)) > 22f)
             Assert.Contains("Подложка 1 [960,540 1040,640] color #C7443BAF", game.Screen);
         game.Do("down right");
@@ -164,7 +164,7 @@ public sealed class TableTests
     public void TooltipNamesTheHoveredPlaceAndStaysOnScreen()
     {
         using var game = Started();
-        game.Do(Game.Move(game.At("torso_sack")));
+        game.Do(Game.Move(game.Grab("torso_sack")));
         string screen = game.Screen;
         Assert.Contains("«Торс в мешковине⏎(Торс)»", screen);
         string[] icons = screen.Split('\n').Where(line => line.StartsWith("Значок(Clone)")).ToArray();
