@@ -10,10 +10,10 @@ public static class Program
     public static void Main()
     {
         Console.OutputEncoding = System.Text.Encoding.UTF8;
-        WorkshopScene.Load(Resources.Load<WorkshopOrdersSO>("WorkshopOrders"));
+        WorkshopScene scene = WorkshopScene.Load(Resources.Load<WorkshopOrdersSO>("WorkshopOrders"));
         string line;
         while (!Application.IsQuitting && (line = Console.ReadLine()) != null)
             Commands.Execute(line);
-        LifeCycle.Broadcast("OnApplicationPause", true);
+        scene.Unload();
     }
 }

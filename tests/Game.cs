@@ -27,13 +27,14 @@ public sealed class Game : IDisposable
 
     public static readonly string Prefs = Path.Combine(Path.GetTempPath(), "workshop-tests-" + Environment.ProcessId);
 
-    /// <summary>An order book read from this JSON beside the shipped catalog and modifiers.</summary>
-    public static WorkshopOrdersSO Book(string json)
+    /// <summary>An order book read from this JSON beside the shipped modifiers and catalog, or the catalog given.</summary>
+    public static WorkshopOrdersSO Book(string json, string parts = null)
     {
         string folder = Directory.CreateTempSubdirectory("workshop-book").FullName;
         foreach (string file in Directory.GetFiles(Resources.Folder))
             File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
         File.WriteAllText(Path.Combine(folder, "Book.json"), json);
+        if (parts != null) File.WriteAllText(Path.Combine(folder, "WorkshopParts.json"), parts);
         string shipped = Resources.Folder;
         Resources.Folder = folder;
         try { return Resources.Load<WorkshopOrdersSO>("Book"); }
