@@ -25,7 +25,7 @@ public sealed class Game : IDisposable
         Scene = WorkshopScene.Load(book ?? Resources.Load<WorkshopOrdersSO>("WorkshopOrders"));
     }
 
-    public static readonly string Prefs = Path.Combine(Path.GetTempPath(), "workshop-tests-" + Environment.ProcessId);
+    public static readonly string Prefs = Path.Combine(AppContext.BaseDirectory, "prefs");
 
     /// <summary>An order book read from this JSON beside the shipped modifiers and catalog, or the catalog given.</summary>
     public static WorkshopOrdersSO Book(string json, string parts = null)
@@ -38,7 +38,11 @@ public sealed class Game : IDisposable
         string shipped = Resources.Folder;
         Resources.Folder = folder;
         try { return Resources.Load<WorkshopOrdersSO>("Book"); }
-        finally { Resources.Folder = shipped; }
+        finally
+        {
+            Resources.Folder = shipped;
+            Directory.Delete(folder, true);
+        }
     }
 
     /// <summary>The shipped order book's JSON with its orders changed.</summary>
