@@ -91,7 +91,6 @@ namespace UnityEngine
             foreach (var pair in source._floats) _floats[pair.Key] = pair.Value;
         }
         public void SetFloat(string property, float value) => _floats[property] = value;
-        public float GetFloat(string property) => _floats.TryGetValue(property, out float value) ? value : 0f;
     }
 
     public sealed class AudioClip : Object
@@ -125,8 +124,6 @@ namespace UnityEngine
         public const float FRAME = 1f / 60f;
         public static float deltaTime => FRAME;
         public static float unscaledDeltaTime => FRAME;
-        public static float time { get; private set; }
-        internal static void Advance() => time += FRAME;
     }
 
     /// <summary>A xorshift128 generator; InitState makes a run repeatable.</summary>

@@ -161,8 +161,5 @@ namespace UnityEngine
             asset.name = name;
             return asset;
         }
-
-        /// <summary>Forgets the loaded assets, so the next Load reads its file again.</summary>
-        public static void UnloadUnusedAssets() => _loaded.Clear();
     }
 }

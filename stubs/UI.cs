@@ -87,8 +87,6 @@ namespace UnityEngine.UI
 
         /// <summary>The mesh of the last rebuild.</summary>
         public VertexHelper Mesh { get; } = new VertexHelper();
-        /// <summary>How many times the mesh was built.</summary>
-        public int Rebuilds { get; private set; }
         internal bool Dirty => _dirty;
 
         public virtual Color color { get => m_Color; set { m_Color = value; SetVerticesDirty(); } }
@@ -110,7 +108,6 @@ namespace UnityEngine.UI
         {
             _dirty = false;
             OnPopulateMesh(Mesh);
-            Rebuilds++;
         }
 
         /// <summary>One quad over the rect in the graphic's colour.</summary>
@@ -208,8 +205,6 @@ namespace UnityEngine.UI
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] private float m_Value;
         public SliderEvent onValueChanged { get; } = new SliderEvent();
-        public float minValue { get => m_MinValue; set => m_MinValue = value; }
-        public float maxValue { get => m_MaxValue; set => m_MaxValue = value; }
 
         public float value
         {
