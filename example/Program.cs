@@ -13,7 +13,16 @@ public static class Program
         WorkshopScene scene = WorkshopScene.Load(Resources.Load<WorkshopOrdersSO>("WorkshopOrders"));
         string line;
         while (!Application.IsQuitting && (line = Console.ReadLine()) != null)
-            Commands.Execute(line);
+        {
+            try
+            {
+                Commands.Execute(line);
+            }
+            catch (Exception error) when (error is ArgumentException or FormatException)
+            {
+                Console.Error.WriteLine(error.Message);
+            }
+        }
         scene.Unload();
     }
 }

@@ -108,6 +108,8 @@ public sealed class FinishTests
         using var game = new Game();
         game.Start();
         string Tip() => game.Screen.Split('\n').First(line => line.StartsWith("Совет ["));
+        // The head lies in the customer's basket, bottom left: the panel takes the bottom right.
+        Assert.Contains("Совет мастера [1462,18 1902,258]", game.Screen);
         // Outside its holes the spotlight blocks the pointer.
         game.Drag("torso_sack", "Гнездо 1");
         Assert.Null(game.Round.PartAt(1));
