@@ -274,7 +274,7 @@ internal sealed class WorkshopSewingUI
         _pull = 1f;
         // A finished seam puts the needle back and shows the "secured" hint for one second of Tick
         // time.
-        if (_pair.Complete) { SelectTool(Tool.Hand); _knotted = 1f; }
+        if (_pair.Complete) { ResetNeedle(); _tool = Tool.Hand; _knotted = 1f; }
         _changed();
     }
 
