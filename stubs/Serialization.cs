@@ -113,8 +113,7 @@ namespace UnityEngine
                 foreach (JsonElement item in json.EnumerateArray()) list.Add(Value(item, type.GetGenericArguments()[0], null));
                 return list;
             }
-            object result = current != null && !type.IsValueType ? current : New(type);
-            if (type.IsValueType && current != null) result = current;
+            object result = current ?? New(type);
             Read(result, json);
             return result;
         }
