@@ -109,14 +109,14 @@ public sealed class Game : IDisposable
     }
 
     /// <summary>Drags the part from where it lies onto the target, turning it first until it fits when fit is set.</summary>
-    public void Drag(string part, string target, bool fit = false, float correctAngle = 0f)
+    public void Drag(string part, string target, bool fit = false)
     {
         Vector2 to = At(target);
         Do(Move(Grab(part)), "down left", Move(to));
         if (fit)
         {
             var ghost = (WorkshopIllustrationUI)Field(Scene.Workshop, "_ghost");
-            float turn = (ghost.rectTransform.eulerAngles.z - Slot(target).eulerAngles.z + correctAngle + 360f) % 360f;
+            float turn = (ghost.rectTransform.eulerAngles.z - Slot(target).eulerAngles.z + 360f) % 360f;
             int frames = Mathf.Max(1, (int)Math.Round(turn / (120f * Time.FRAME)));
             if (turn > 1f) Do("down right", FormattableString.Invariant($"wait {(frames - 1) * Time.FRAME}"), "up right");
         }
