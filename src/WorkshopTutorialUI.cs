@@ -164,9 +164,6 @@ internal sealed class WorkshopTutorialUI {
     }
 
     private void RefreshLesson() {
-        // The overlay must be the last sibling to draw over the workshop and over any view raised
-        // just before it.
-        _layer.rectTransform.SetAsLastSibling();
         ((UnityEngine.Component)_next).gameObject.SetActive(
             _step == Step.Timer || _step == Step.Bowls ||
             _step == Step.Links || _step == Step.Requirements ||
@@ -225,6 +222,9 @@ internal sealed class WorkshopTutorialUI {
     }
 
     private void RefreshSpotlight() {
+        // The overlay must be the last sibling to draw over the workshop and over any view raised
+        // just before it.
+        _layer.rectTransform.SetAsLastSibling();
         _holes.Clear();
         switch (_step) {
             case Step.Head:

@@ -486,7 +486,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         _timerFlame.enabled = light > 0f;
         _timerFlame.transform.parent.GetComponent<Image>()
             .enabled = !_timerFlame.enabled;
-        _timerFlame.rectTransform.localScale = Vector3.one;
+        _timerFlame.rectTransform.localScale = Vector3.one * light;
     }
 
     internal void DescribePlace(int place)

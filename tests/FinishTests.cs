@@ -116,6 +116,9 @@ public sealed class FinishTests
         game.Do(Game.Move(game.Grab("head_miller")), "down left", Game.Move(game.At("Гнездо 0")));
         Assert.Contains("Подберите угол", Tip());
         game.Do("up left");
+        // Dropped at a wrong angle, the table refreshes its tools; they stay under the spotlight.
+        game.Click("Игла с нитью");
+        Assert.Contains("«Игла с нитью     ·     Ножницы»", game.Screen);
         game.Drag("head_miller", "Гнездо 0", fit: true);
         Assert.Contains("Следите за временем", Tip());
         game.Do("wait 3");

@@ -80,11 +80,16 @@ public sealed class TableTests
         game.Drag("head_miller", "Гнездо 0", fit: true);
         game.Do("wait 2");
         Assert.Contains("Время [1560,265 1760,315] «4:00»", game.Screen);
+        var flame = ((Image)Game.Field(game.Scene.Workshop, "_timerFlame")).rectTransform;
+        var corners = new Vector3[4];
+        float Height() { flame.GetWorldCorners(corners); return corners[2].y - corners[0].y; }
+        float full = Height();
         game.Click("Пропустить");
         game.Do("wait 30");
         string screen = game.Screen;
         Assert.Contains("«3:30»", screen);
         Assert.Contains("Огонь свечи [", screen);
+        Assert.Equal(full * 210f / 240f, Height(), 0.5f);
         Assert.DoesNotContain("Большая свеча [", screen);
         var shade = (WorkshopIllustrationUI)Game.Field(game.Scene.Workshop, "_shade");
         Assert.InRange(shade.Mesh.Colors[0].a, 40, 42);
