@@ -66,7 +66,7 @@ public static class Commands
         return ((Vector2)corners[0] + (Vector2)corners[2]) / 2f;
     }
 
-    /// <summary>Every visible object in drawing order: name, screen rect, and its text or its sprite and colour.</summary>
+    /// <summary>Every visible object in drawing order: name, screen rect, and its text or its sprite and colour as drawn.</summary>
     public static string Screen()
     {
         var screen = new StringBuilder();
@@ -82,7 +82,7 @@ public static class Commands
             else
             {
                 if (graphic is Image { sprite: { } sprite } && sprite) screen.Append(" sprite ").Append(sprite.name);
-                screen.Append(" color ").Append(graphic.color);
+                screen.Append(" color ").Append(graphic.DrawnColor);
             }
             screen.AppendLine();
         }

@@ -139,12 +139,22 @@ namespace UnityEngine.EventSystems
             return null;
         }
 
+        /// <summary>Sends to each active handler; one that throws is logged to standard error and the frame goes on.</summary>
         private static void Execute<T>(GameObject target, Action<T> send)
         {
             if (!target) return;
             foreach (T handler in target.GetComponents<T>())
                 if (handler is not Behaviour behaviour || behaviour.isActiveAndEnabled)
-                    send(handler);
+                {
+                    try
+                    {
+                        send(handler);
+                    }
+                    catch (Exception error)
+                    {
+                        Console.Error.WriteLine(error);
+                    }
+                }
         }
     }
 }

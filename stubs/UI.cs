@@ -85,6 +85,10 @@ namespace UnityEngine.UI
         [SerializeField] private bool m_RaycastTarget = true;
         private bool _dirty = true;
 
+        /// <summary>The tint its Selectable gives it, multiplied into the colour as drawn.</summary>
+        internal Color Tint { get; set; } = Color.white;
+        public Color DrawnColor => color * Tint;
+
         /// <summary>The mesh of the last rebuild.</summary>
         public VertexHelper Mesh { get; } = new VertexHelper();
         internal bool Dirty => _dirty;
@@ -179,10 +183,20 @@ namespace UnityEngine.UI
         }
     }
 
+    /// <summary>Tints the graphic on its object with the default disabled colour while it is not interactable.</summary>
     public class Selectable : MonoBehaviour
     {
+        private static readonly Color DISABLED = new Color32(200, 200, 200, 128);
         [SerializeField] private bool m_Interactable = true;
-        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
+        public bool interactable { get => m_Interactable; set { m_Interactable = value; TintTarget(); } }
+
+        protected virtual void OnEnable() => TintTarget();
+
+        private void TintTarget()
+        {
+            Graphic target = GetComponent<Graphic>();
+            if (target) target.Tint = m_Interactable ? Color.white : DISABLED;
+        }
     }
 
     public class Button : Selectable, IPointerClickHandler
