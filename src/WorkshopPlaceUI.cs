@@ -380,8 +380,9 @@ public sealed class WorkshopPlaceUI
         // Фон чаши прозрачен.
         if (_place >= FIRST_BOWL_PLACE)
             tint.a = 0f;
-        // A filled body slot shows whether the part is aligned instead of the plain fill colour.
-        if (_silhouette && part != null)
+        // A filled body slot that isn't selected shows whether the part is aligned instead of the
+        // plain fill colour.
+        if (_silhouette && part != null && !selected)
         {
             tint = fits ? ALIGNED_SLOT : MISALIGNED_SLOT;
         }

@@ -28,6 +28,10 @@ public sealed class TableTests
         game.Click(game.Grab("torso_sack"));
         game.Click("Гнездо 1");
         Assert.Equal("Торс в мешковине", game.Round.PartAt(1).Title);
+        // A selected body slot that holds a part shows the selection tint.
+        game.Click("Гнездо 1");
+        Assert.Contains("Подложка 1 [960,540 1040,640] color #6D5B3EFF", game.Screen);
+        game.Click("Гнездо 1");
         game.Click(game.Grab("wings_bat"));
         game.Click(new Vector2(280f, 535f));
         Assert.True(Vector2.Distance(new Vector2(280f, 535f), game.At("wings_bat")) < 1.5f);
