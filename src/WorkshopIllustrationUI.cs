@@ -168,7 +168,7 @@ public sealed class WorkshopIllustrationUI : MaskableGraphic
                     if (piece == null || piece.Sprite) continue;
                     float scale = size;
                     // На миниатюре крылья нарочно больше: так они читаются сразу.
-                    if (slot == 10) scale *= 2.35f;
+                    if (slot == (int)WorkshopPartsSO.Part.Kind.Крылья) scale *= 2.35f;
                     Vector2 joint = JOINTS[slot];
                     // The position uses the unscaled size, so enlarged wings stay anchored at
                     // their joint.
@@ -262,7 +262,7 @@ public sealed class WorkshopIllustrationUI : MaskableGraphic
         Vector2 stitch = new Vector2(6, -7);
         // The seam bends upward when blood outweighs magic. Without modifiers the default bend is
         // kept.
-        if (modifiers && part.Value("blood", modifiers) > part.Value("magic", modifiers)) stitch = new Vector2(7, 4);
+        if (modifiers && part.Value(WorkshopEssencesSO.BLOOD, modifiers) > part.Value(WorkshopEssencesSO.MAGIC, modifiers)) stitch = new Vector2(7, 4);
         Stroke(mesh, Point(new Vector2(-5, -5)), Point(new Vector2(0, 2)), scale * 1.4f, BONE);
         Stroke(mesh, Point(new Vector2(0, 2)), Point(stitch), scale * 1.4f, BONE);
     }

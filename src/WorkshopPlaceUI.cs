@@ -12,10 +12,10 @@ public sealed class WorkshopPlaceUI
       IPointerClickHandler, IPointerDownHandler, IPointerEnterHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler, IPointerExitHandler, IScrollHandler
 {
     /// <summary>
-    /// Places from this index up are bowls. Lower indices are body slots, and the candle uses -1,
-    /// so it is handled like a slot.
+    /// Places from this index up are loose pieces. Lower indices are body slots and bowls, and the
+    /// candle uses -1, so it is handled like a slot.
     /// </summary>
-    private const int FIRST_BOWL_PLACE = 23;
+    private const int FIRST_LOOSE_PLACE = WorkshopRound.LOOSE;
 
 
     [SerializeField] private WorkshopUI _table;
@@ -118,8 +118,9 @@ public sealed class WorkshopPlaceUI
 
     internal void AllowHit(bool allow)
     {
-        // Body slots and the candle always stay hit targets; only bowls can be switched off.
-        _background.raycastTarget = allow || _place < FIRST_BOWL_PLACE;
+        // Body slots, bowls and the candle always stay hit targets; only loose pieces can be
+        // switched off.
+        _background.raycastTarget = allow || _place < FIRST_LOOSE_PLACE;
     }
 
 
@@ -377,8 +378,8 @@ public sealed class WorkshopPlaceUI
         Color tint = _empty;
         if (selected)                 tint = _selected;
         else if (part != null)        tint = _filled;
-        // Фон чаши прозрачен.
-        if (_place >= FIRST_BOWL_PLACE)
+        // Фон свободной части прозрачен.
+        if (_place >= FIRST_LOOSE_PLACE)
             tint.a = 0f;
         // A filled body slot that isn't selected shows whether the part is aligned instead of the
         // plain fill colour.
@@ -419,8 +420,9 @@ public sealed class WorkshopPlaceUI
     public bool IsRaycastLocationValid(Vector2 screenPoint,
                                        Camera eventCamera)
     {
-        // Slots and the candle accept their whole rectangle; only bowls test the part's pixels.
-        if (_place < FIRST_BOWL_PLACE)
+        // Slots, bowls and the candle accept their whole rectangle; only loose pieces test the
+        // part's pixels.
+        if (_place < FIRST_LOOSE_PLACE)
             return true;
         // Во время переноса свободная часть не перехватывает луч,
         // чтобы событие получили гнёзда под ней.

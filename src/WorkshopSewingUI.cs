@@ -13,8 +13,8 @@ internal sealed class WorkshopSewingUI
     /// Tools.
     /// </summary>
     private enum Tool { Hand, Needle, Scissors }
-    private const int SlotCount = 13;
-    private const int SeamStitches = 4;
+    private const int SlotCount = WorkshopOrdersSO.SLOT_COUNT;
+    private const int SeamStitches = WorkshopRound.HOLES_PER_SEAM;
     private static readonly Color32 Thread = new(200, 74, 83, 255);
     private static readonly Color32 Shadow = new(54, 25, 23, 255);
     private static readonly Color32 Brass = new(198, 151, 83, 255);

@@ -71,9 +71,9 @@ internal sealed class WorkshopTutorialUI {
         _bodyPart = null;
         _bodyPiece = -1;
         _heldPlace = -1;
-        // The search takes the first part from slot 23 up whose BodyKind equals the body slot. If
+        // The search takes the first part from slot LOOSE up whose BodyKind equals the body slot. If
         // none matches, _bodyPart stays null and AdvanceLesson skips the Body step.
-        for (var slot = 23;
+        for (var slot = WorkshopRound.LOOSE;
                 slot < _round.PlaceCount;
                 slot++) {
             var part = _round.PartAt(slot);
@@ -249,9 +249,9 @@ internal sealed class WorkshopTutorialUI {
                 for (int candle = 0;
                         candle < _round.Order.Candles.Count;
                         candle++) {
-                    // Candle i uses cell 13 + i, and its requirement note is lit with it.
-                    Highlight((UnityEngine.RectTransform)_cells[13 + candle].transform);
-                    Highlight(_cells[13 + candle].RequirementNote);
+                    // Candle i uses cell BOWLS + i, and its requirement note is lit with it.
+                    Highlight((UnityEngine.RectTransform)_cells[WorkshopRound.BOWLS + candle].transform);
+                    Highlight(_cells[WorkshopRound.BOWLS + candle].RequirementNote);
                 }
                 break;
             case Step.Links:
@@ -260,7 +260,7 @@ internal sealed class WorkshopTutorialUI {
             case Step.Requirements:
                 // Cells 1 to 12 are lit only when the order needs that kind.
                 for (int kind = 1;
-                        kind < 13;
+                        kind < WorkshopOrdersSO.SLOT_COUNT;
                         kind++)
                     if (_round.Order.Needs(kind))
                         Highlight((UnityEngine.RectTransform)_cells[kind].transform);

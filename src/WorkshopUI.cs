@@ -97,7 +97,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
     private readonly List<Image> _tooltipIcons = new List<Image>();
     private int _rightPressed = -1, _hoveredBody = -1, _selected = -1, _dragged = -1, _shownSeconds = -1;
     private const int GROUPS_PER_PAGE = 3;
-    private readonly int[] _modifierPage = new int[10];
+    private readonly int[] _modifierPage = new int[WorkshopOrdersSO.MAX_CANDLES];
     private const float ROTATION_SPEED = 120f;
     private static readonly string[] SLOT_NAMES =
         {"Голова", "Торс", "Плечо П", "Плечо Л", "Предпл. П", "Предпл. Л", "Бедро П", "Бедро Л",
@@ -242,10 +242,10 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         System.Array.Clear(_modifierPage, 0, _modifierPage.Length);
         _round = new WorkshopRound(_orders, _orderIndex);
         _sewing.Bind(_round);
-        ScatterBasket(_ownBasket, 23, _round.FirstCustomerPlace);
+        ScatterBasket(_ownBasket, WorkshopRound.LOOSE, _round.FirstCustomerPlace);
         ScatterBasket(_customerBasket, _round.FirstCustomerPlace, _round.PlaceCount);
         var count = _round.Order.Candles.Count;
-        var table = (RectTransform)_cells[13].transform.parent;
+        var table = (RectTransform)_cells[WorkshopRound.BOWLS].transform.parent;
         var symbol = (RectTransform)
             _links.transform.parent.Find("Семиконечная звезда");
         // With the defaults, 620 * 0.84 gives 520.8 for the star. The link layer is 520.8 *
@@ -262,11 +262,11 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
             _links.transform.parent.Find("Круг ритуала");
         ring.sizeDelta = Vector2.one *
             (ritualSize * STAR_VERTEX_SPAN / INNER_RING_CENTER_SPAN);
-        // Cells from 13 on are candle bowls. Only the first count of them are shown, each placed
+        // Cells from BOWLS on are candle bowls. Only the first count of them are shown, each placed
         // around the star's circle.
-        for (var i = 0; i < _cells.Length - 13; i++)
+        for (var i = 0; i < _cells.Length - WorkshopRound.BOWLS; i++)
         {
-            var cell = _cells[13 + i];
+            var cell = _cells[WorkshopRound.BOWLS + i];
             var rect = (RectTransform)cell.transform;
             rect.gameObject.SetActive(i < count);
             if (i >= count)
@@ -335,7 +335,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
     /// <summary>
     /// Lays out the pieces of places first..end-1 in one basket. Each piece gets its own x band and
     /// its own y band, so no two pieces share a row or a column. Because _loose only grows when
-    /// slot equals its count, places must arrive in ascending order from 23 with no gaps. That is
+    /// slot equals its count, places must arrive in ascending order from LOOSE with no gaps. That is
     /// why the own basket is scattered before the customer basket. An empty range changes nothing.
     /// </summary>
     private void ScatterBasket(
@@ -363,7 +363,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         for (var i = 0; i < total; i++)
         {
             var place = first + i;
-            var slot = place - 23;
+            var slot = place - WorkshopRound.LOOSE;
             if (slot == _loose.Count)
                 _loose.Add(Instantiate(
                     _looseTemplate, _surface));
@@ -392,7 +392,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
              index++) ShowCandle(index);
         for (var index = 0; index < _cells.Length; index++)
             _cells[index].AlignSlot(_looseTemplate.PartRect,
-                index < 13 ? _round.BodyOffset(index) : 0f);
+                index < WorkshopRound.BOWLS ? _round.BodyOffset(index) : 0f);
         _clock.enabled = _round.Started;
         _revive.interactable = _round.Ready;
         RefreshClock();
@@ -403,18 +403,18 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         var cell = ViewAt(place);
         var part = _round.PartAt(place);
         var moving = place == _dragged;
-        var required = place< 13 && _round.Order.Needs(place);
+        var required = place < WorkshopRound.BOWLS && _round.Order.Needs(place);
         var label = "";
         // Loose places exist only while they hold a part. Bowls label their part. A place being
         // dragged is drawn empty while the ghost carries its part.
-        if (place >= 23)
+        if (place >= WorkshopRound.LOOSE)
             cell.gameObject.SetActive(part != null);
-        else if (place >= 13 && !moving && part != null)
+        else if (place >= WorkshopRound.BOWLS && !moving && part != null)
             label = part.Title;
         if (moving)
             part = null;
         var connected =
-            place < 13 && _round.FitsBody(place, place,
+            place < WorkshopRound.BOWLS && _round.FitsBody(place, place,
                 _round.BodyOffset(place));
         cell.ShowPart(part, label, !moving && place == _selected,
             _round.Modifiers, required, connected);
@@ -422,7 +422,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
 
     private void ShowCandle(int index)
     {
-        var cell = _cells[13 + index];
+        var cell = _cells[WorkshopRound.BOWLS + index];
         cell.ShowFlame(_round.Started && _round.Seconds > 0f);
         var candle = _round.Order.Candles[index];
         var first = _modifierPage[index] * GROUPS_PER_PAGE;
@@ -449,7 +449,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
 
     internal void ScrollBowl(int place, float delta)
     {
-        var candle = place - 13;
+        var candle = place - WorkshopRound.BOWLS;
         if (_round == null || candle < 0 ||
             candle >= _round.Order.Candles.Count || delta == 0f)
             return;
@@ -498,7 +498,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         HideTooltip();
         if (!_round.CanArrange || _pointer.HasValue) return;
         var part = _round.PartAt(place);
-        var candleSlot = place >= 13 && place < 23;
+        var candleSlot = place >= WorkshopRound.BOWLS && place < WorkshopRound.LOOSE;
         var title = "Пустая чаша";
         if (part != null)
         {
@@ -508,13 +508,13 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
             title = $"{part.Title}\n<size=85%><color=#D9BF99>" +
                     $"({kind})</color></size>";
         }
-        else if (!candleSlot&&place< 23)
+        else if (!candleSlot && place < WorkshopRound.LOOSE)
             title = SLOT_NAMES[place];
         if (candleSlot && _round.Started)
-            title += $"\nСвеча {place - 13 + 1}";
+            title += $"\nСвеча {place - WorkshopRound.BOWLS + 1}";
         // Tooltip icons are sized from a bowl's tokens. Non-candle places borrow the first bowl's
         // token size.
-        var source = _cells[13];
+        var source = _cells[WorkshopRound.BOWLS];
         if (candleSlot)
             source = _cells[place];
         int rows;
@@ -529,7 +529,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         var template =
             _tooltipRow.GetComponentInChildren<TMP_Text>(true);
         var modifierRow = 0f;
-        var candle = place - 13;
+        var candle = place - WorkshopRound.BOWLS;
         string CandleProgress(WorkshopEssencesSO.Entry entry)
         {
             var label =
@@ -711,7 +711,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         if (_round.PartAt(place) == null ||
             _round.IsLocked(place))
             return;
-        if (place < 13)
+        if (place < WorkshopRound.BOWLS)
         {
             bool changed = _round.RotateBody(place, step);
             ViewAt(place).AlignSlot(
@@ -726,7 +726,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         {
             // Loose pieces turn their whole transform. A bowl part only turns visually while
             // selected, and its angle is carried in _selectedAngle.
-            if (place >= 23)
+            if (place >= WorkshopRound.LOOSE)
                 ViewAt(place).transform.Rotate(
                     0f, 0f, step);
             else if (_selected == place)
@@ -740,7 +740,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
 
     internal void HoverBody(int place, bool entered)
     {
-        if (place < 0 || place >= 13) return;
+        if (place < 0 || place >= WorkshopRound.BOWLS) return;
         // Ignores an exit from a slot other than the hovered one, so an enter that arrives before
         // the old exit is not undone.
         if (!entered && _hoveredBody != place) return;
@@ -782,7 +782,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
     /// </summary>
     private float BodyOffset(int place, float angle)
     {
-        if (place >= 13) return 0f;
+        if (place >= WorkshopRound.BOWLS) return 0f;
         return Mathf.DeltaAngle(
             ViewAt(place).transform.eulerAngles.z,
             angle);
@@ -806,7 +806,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
                     source,
                     finalRotation.eulerAngles.z)))
             return false;
-        if (replacing && source >= 23)
+        if (replacing && source >= WorkshopRound.LOOSE)
             ViewAt(source).transform.rotation =
                 finalRotation;
         _audio.PlayPlacement();
@@ -815,8 +815,8 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
 
     private WorkshopPlaceUI ViewAt(int place)
     {
-        if (place < 23) return _cells[place];
-        return _loose[place - 23];
+        if (place < WorkshopRound.LOOSE) return _cells[place];
+        return _loose[place - WorkshopRound.LOOSE];
     }
 
     public void OnPointerClick(PointerEventData pointer)
@@ -838,7 +838,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         // Clicking a loose piece while another part is selected drops the selected part on the
         // table at the click point.
         if (_selected >= 0 && _selected != place &&
-            place >= 23)
+            place >= WorkshopRound.LOOSE)
         {
             ReleaseOnTable(_selected, pointer);
             return;
@@ -895,7 +895,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         var target = source;
         // Parts not already loose first move into a free loose place with zero offsets. If none is
         // free, nothing is released.
-        if (source < 23)
+        if (source < WorkshopRound.LOOSE)
         {
             target = _round.EmptyLoosePlace();
             if (target < 0 || !_round.MovePart(source, target, 0f, 0f))
@@ -910,7 +910,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         // angle, and a selected loose piece keeps its own rotation.
         if (_pointer.HasValue)
             rect.rotation = _ghost.rectTransform.rotation;
-        else if (source < 23)
+        else if (source < WorkshopRound.LOOSE)
             rect.rotation =
                 Quaternion.Euler(0f, 0f, _selectedAngle);
         // Subtracts the grip offset, so a dropped piece lands where the ghost was drawn rather
@@ -948,7 +948,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         _dropHandled = false;
         _pointer = pointer.pointerId;
         _looseGrip = Vector2.zero;
-        if (source >= 23)
+        if (source >= WorkshopRound.LOOSE)
         {
             var loose = (RectTransform)
                 ViewAt(source).transform;
@@ -1024,7 +1024,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
             return;
         // Marks the drop as handled so FinishTransfer does not release the part a second time.
         _dropHandled = true;
-        if (target >= 23)
+        if (target >= WorkshopRound.LOOSE)
         {
             ReleaseOnTable(_dragged, pointer);
             return;
@@ -1032,7 +1032,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         // A loose piece that fails to place still keeps the angle it was given while dragged.
         if (!PlacePart(_dragged, target,
                 _ghost.rectTransform.eulerAngles.z) &&
-            _dragged >= 23)
+            _dragged >= WorkshopRound.LOOSE)
             ViewAt(_dragged).transform.rotation =
                 _ghost.rectTransform.rotation;
         EndTransfer();
@@ -1050,7 +1050,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
             // The source cell does not take hits while dragging, so a release over its own body or
             // bowl cell gets no drop. It is routed here instead, and DropPart ends the transfer
             // itself.
-            if (_dragged<23&&RectTransformUtility
+            if (_dragged < WorkshopRound.LOOSE && RectTransformUtility
                     .RectangleContainsScreenPoint(
                         (RectTransform)
                         _cells[_dragged].transform,
