@@ -17,10 +17,10 @@ public sealed class WorkshopBasketUI : MaskableGraphic {
         void Quad(float left, float bottom, float right, float top, Color tint) {
             int start = mesh.currentVertCount;
             Vector2 p = area.min;
-            mesh.AddVert((Vector3)(p + new Vector2(left, bottom)), tint, Vector2.zero);
-            mesh.AddVert((Vector3)(p + new Vector2(left, top)), tint, Vector2.up);
-            mesh.AddVert((Vector3)(p + new Vector2(right, top)), tint, Vector2.one);
-            mesh.AddVert((Vector3)(p + new Vector2(right, bottom)), tint, Vector2.right);
+            mesh.AddVert(p + new Vector2(left, bottom), tint, Vector2.zero);
+            mesh.AddVert(p + new Vector2(left, top), tint, Vector2.up);
+            mesh.AddVert(p + new Vector2(right, top), tint, Vector2.one);
+            mesh.AddVert(p + new Vector2(right, bottom), tint, Vector2.right);
             mesh.AddTriangle(start, start + 1, start + 2);
             mesh.AddTriangle(start, start + 2, start + 3);
         }

@@ -247,14 +247,13 @@ public sealed class WorkshopIllustrationUI : MaskableGraphic
         // The lambda captures mirror, so setting it below still affects every point. Shape y is
         // negated because outlines are y-down and UI y points up.
         Vector2 Point(Vector2 point) => origin + new Vector2(point.x * mirror, -point.y) * scale;
-        Color color = SKIN;
         int kind = (int)part.BodyKind;
         if (kind >= 2 && kind <= 9 && kind % 2 == 1) mirror = -1; // нечётное имя в каталоге — левая сторона
         // KIND_SHAPE has 13 entries, so a BodyKind outside 0..12 throws here.
         int shapeIndex = KIND_SHAPE[kind];
         Vector2[] shape = SHAPES[shapeIndex];
         int firstVertex = mesh.currentVertCount;
-        foreach (Vector2 point in shape) mesh.AddVert(Point(point), color, Vector2.zero);
+        foreach (Vector2 point in shape) mesh.AddVert(Point(point), SKIN, Vector2.zero);
         int[] slots = TRIANGLES[shapeIndex];
         for (int i = 0; i < slots.Length; i += 3) mesh.AddTriangle(firstVertex + slots[i], firstVertex + slots[i + 1], firstVertex + slots[i + 2]);
         // The outline goes on after the fill so it stays on top, and its width equals scale.

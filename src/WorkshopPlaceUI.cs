@@ -85,11 +85,10 @@ public sealed class WorkshopPlaceUI
         // This is the material to restore after the hover outline on exit, on disable and during a
         // drag.
         _idleMaterial = _sprite.material;
-        int bodyPlace = _place;
         // Only the thigh and shin slots get a mirrored silhouette. This assumes the place index
         // equals the Kind value. Each run negates the x scale, so it must happen once per object.
-        if (!_silhouette || bodyPlace < (int)WorkshopPartsSO.Part.Kind.ПравоеБедро
-            || bodyPlace > (int)WorkshopPartsSO.Part.Kind.ЛеваяГолень)
+        if (!_silhouette || _place < (int)WorkshopPartsSO.Part.Kind.ПравоеБедро
+            || _place > (int)WorkshopPartsSO.Part.Kind.ЛеваяГолень)
         {
             return;
         }

@@ -236,7 +236,7 @@ public sealed class WorkshopRound
         if (part == null || (int)part.BodyKind != slot
             || slot == BODY && !IsCustomerHead(source)) return false;
         var forward = WorkshopPartsSO.Part.BaseDirection(part.BodyKind);
-        Vector2 direction = Quaternion.Euler(0f, 0f, offset + part.CorrectAngle) * (Vector3)forward;
+        Vector2 direction = Quaternion.Euler(0f, 0f, offset + part.CorrectAngle) * forward;
         // For these two kinds the rotated direction is compared with down, not with the base
         // direction.
         if (part.BodyKind == WorkshopPartsSO.Part.Kind.Крылья || part.BodyKind == WorkshopPartsSO.Part.Kind.Хвост)

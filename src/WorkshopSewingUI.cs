@@ -155,7 +155,7 @@ internal sealed class WorkshopSewingUI
     private Vector2 Point(int slot, Vector2 uv)
     {
         var panel = (RectTransform)_cells[slot].transform;
-        return (Vector2)_area.InverseTransformPoint(
+        return _area.InverseTransformPoint(
             panel.TransformPoint(panel.rect.min + Vector2.Scale(panel.rect.size, uv)));
     }
 

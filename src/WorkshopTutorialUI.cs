@@ -164,11 +164,11 @@ internal sealed class WorkshopTutorialUI {
     }
 
     private void RefreshLesson() {
-        ((UnityEngine.Component)_next).gameObject.SetActive(
+        _next.gameObject.SetActive(
             _step == Step.Timer || _step == Step.Bowls ||
             _step == Step.Links || _step == Step.Requirements ||
             _step == Step.Scissors || _step == Step.Finish);
-        var nextLabel = ((UnityEngine.Component)_next).GetComponentInChildren<TMPro.TMP_Text>(true);
+        var nextLabel = _next.GetComponentInChildren<TMPro.TMP_Text>(true);
         // The label is reset on every refresh because Finish replaces it.
         nextLabel.text = "Дальше";
         switch (_step) {
@@ -345,22 +345,21 @@ internal sealed class WorkshopTutorialUI {
 
     private void Highlight(UnityEngine.RectTransform target) {
         target.GetWorldCorners(_corners);
-        var bounds = _area;
         // Taking the min and max over all four corners keeps the hole axis-aligned even when the
         // target is rotated or scaled.
-        var first = (UnityEngine.Vector2)bounds.InverseTransformPoint(_corners[0]);
+        var first = (UnityEngine.Vector2)_area.InverseTransformPoint(_corners[0]);
         var last = first;
         for (int corner = 1; corner < _corners.Length; corner++) {
-            var point = (UnityEngine.Vector2)bounds.InverseTransformPoint(_corners[corner]);
+            var point = (UnityEngine.Vector2)_area.InverseTransformPoint(_corners[corner]);
             first = UnityEngine.Vector2.Min(first, point);
             last = UnityEngine.Vector2.Max(last, point);
         }
         // Each hole is padded by 9 units and clamped to the area, so a target at x 100..200 yields
         // a hole at 91..209.
         first = UnityEngine.Vector2.Max(first -
-            UnityEngine.Vector2.one * 9f, bounds.rect.min);
+            UnityEngine.Vector2.one * 9f, _area.rect.min);
         last = UnityEngine.Vector2.Min(last +
-            UnityEngine.Vector2.one * 9f, bounds.rect.max);
+            UnityEngine.Vector2.one * 9f, _area.rect.max);
         // A target entirely outside the area gives an empty rect and adds no hole.
         if (last.x > first.x && last.y > first.y)
             _holes.Add(UnityEngine.Rect.MinMaxRect(
@@ -457,13 +456,13 @@ internal sealed class WorkshopTutorialUI {
     ) {
         var first = mesh.currentVertCount;
         mesh.AddVert(new UnityEngine.Vector2(rect.xMin, rect.yMin),
-            (UnityEngine.Color32)tint, UnityEngine.Vector2.zero);
+            tint, UnityEngine.Vector2.zero);
         mesh.AddVert(new UnityEngine.Vector2(rect.xMin, rect.yMax),
-            (UnityEngine.Color32)tint, UnityEngine.Vector2.zero);
+            tint, UnityEngine.Vector2.zero);
         mesh.AddVert(new UnityEngine.Vector2(rect.xMax, rect.yMax),
-            (UnityEngine.Color32)tint, UnityEngine.Vector2.zero);
+            tint, UnityEngine.Vector2.zero);
         mesh.AddVert(new UnityEngine.Vector2(rect.xMax, rect.yMin),
-            (UnityEngine.Color32)tint, UnityEngine.Vector2.zero);
+            tint, UnityEngine.Vector2.zero);
         // The two triangles share the diagonal from first to first + 2 and cover the quad.
         mesh.AddTriangle(first, first + 1, first + 2);
         mesh.AddTriangle(first, first + 2, first + 3);

@@ -1012,7 +1012,7 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
         var grip = rect.rect.center + Vector2.Scale(
             _looseGrip, rect.rect.size);
         rect.position = worldPoint -
-            rect.TransformVector((Vector3)grip);
+            rect.TransformVector(grip);
     }
 
     internal void DropPart(
