@@ -1,40 +1,46 @@
+using System;
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
 internal sealed class WorkshopTutorialUI {
     private readonly RitualLinksUI _layer;
-    private UnityEngine.RectTransform _area;
-    private UnityEngine.RectTransform _panel;
-    private UnityEngine.RectTransform _ghost;
-    private UnityEngine.RectTransform _timer;
+    private RectTransform _area;
+    private RectTransform _panel;
+    private RectTransform _ghost;
+    private RectTransform _timer;
     private WorkshopPlaceUI[] _cells;
-    private System.Func<int, WorkshopPlaceUI> _viewAt;
+    private Func<int, WorkshopPlaceUI> _viewAt;
     private WorkshopSewingUI _sewing;
     private WorkshopRound _round;
     private WorkshopPartsSO.Part _bodyPart;
-    private TMPro.TMP_Text _title;
-    private TMPro.TMP_Text _copy;
-    private UnityEngine.UI.Button _next;
-    private UnityEngine.UI.Button _skip;
-    private WorkshopTutorialUI.Step _step;
+    private TMP_Text _title;
+    private TMP_Text _copy;
+    private Button _next;
+    private Button _skip;
+    private Step _step;
     private int _bodySlot;
     private int _bodyPiece = -1;
     private int _heldPlace = -1;
     private bool _completed;
     private bool _active;
     private bool _panelPlaced;
-    private WorkshopTutorialUI.Step _panelStep;
-    private readonly System.Collections.Generic.List<UnityEngine.Rect> _holes = new System.Collections.Generic.List<UnityEngine.Rect>();
-    private readonly System.Collections.Generic.List<float> _columns = new System.Collections.Generic.List<float>();
-    private readonly System.Collections.Generic.List<float> _rows = new System.Collections.Generic.List<float>();
-    private readonly UnityEngine.Vector3[] _corners = new UnityEngine.Vector3[4];
+    private Step _panelStep;
+    private readonly List<Rect> _holes = new List<Rect>();
+    private readonly List<float> _columns = new List<float>();
+    private readonly List<float> _rows = new List<float>();
+    private readonly Vector3[] _corners = new Vector3[4];
 
     internal bool Active => _active;
 
     internal WorkshopTutorialUI(
         RitualLinksUI layer,
         WorkshopPlaceUI[] cells,
-        System.Func<int, WorkshopPlaceUI> viewAt,
+        Func<int, WorkshopPlaceUI> viewAt,
         WorkshopSewingUI sewing,
-        UnityEngine.RectTransform ghost,
-        UnityEngine.RectTransform timer
+        RectTransform ghost,
+        RectTransform timer
     ) {
         _layer = layer;
         _area = layer.rectTransform;
@@ -47,11 +53,11 @@ internal sealed class WorkshopTutorialUI {
 
         // These child names must match the panel hierarchy, or Find returns null and the lookups
         // below throw.
-        _panel = (UnityEngine.RectTransform)_area.Find("Совет мастера");
-        _title = _panel.Find("Совет").GetComponent<TMPro.TMP_Text>();
-        _copy = _panel.Find("Пояснение").GetComponent<TMPro.TMP_Text>();
-        _next = _panel.Find("Дальше").GetComponent<UnityEngine.UI.Button>();
-        _skip = _panel.Find("Пропустить").GetComponent<UnityEngine.UI.Button>();
+        _panel = (RectTransform)_area.Find("Совет мастера");
+        _title = _panel.Find("Совет").GetComponent<TMP_Text>();
+        _copy = _panel.Find("Пояснение").GetComponent<TMP_Text>();
+        _next = _panel.Find("Дальше").GetComponent<Button>();
+        _skip = _panel.Find("Пропустить").GetComponent<Button>();
         _next.onClick.AddListener(AdvanceLesson);
         _skip.onClick.AddListener(SkipLesson);
         // The overlay starts hidden until BeginLesson runs.
@@ -168,7 +174,7 @@ internal sealed class WorkshopTutorialUI {
             _step == Step.Timer || _step == Step.Bowls ||
             _step == Step.Links || _step == Step.Requirements ||
             _step == Step.Scissors || _step == Step.Finish);
-        var nextLabel = _next.GetComponentInChildren<TMPro.TMP_Text>(true);
+        var nextLabel = _next.GetComponentInChildren<TMP_Text>(true);
         // The label is reset on every refresh because Finish replaces it.
         nextLabel.text = "Дальше";
         switch (_step) {
@@ -237,25 +243,25 @@ internal sealed class WorkshopTutorialUI {
                         Highlight(_viewAt(place).PartRect);
                 }
                 if (_step == Step.Rotation) {
-                    Highlight((UnityEngine.RectTransform)_cells[0].transform);
+                    Highlight((RectTransform)_cells[0].transform);
                     if (_ghost.gameObject.activeInHierarchy)
                         Highlight(_ghost);
                 }
                 break;
             case Step.Timer:
-                Highlight((UnityEngine.RectTransform)_timer.parent);
+                Highlight((RectTransform)_timer.parent);
                 break;
             case Step.Bowls:
                 for (int candle = 0;
                         candle < _round.Order.Candles.Count;
                         candle++) {
                     // Candle i uses cell BOWLS + i, and its requirement note is lit with it.
-                    Highlight((UnityEngine.RectTransform)_cells[WorkshopRound.BOWLS + candle].transform);
+                    Highlight((RectTransform)_cells[WorkshopRound.BOWLS + candle].transform);
                     Highlight(_cells[WorkshopRound.BOWLS + candle].RequirementNote);
                 }
                 break;
             case Step.Links:
-                Highlight((UnityEngine.RectTransform)_cells[0].transform.parent);
+                Highlight((RectTransform)_cells[0].transform.parent);
                 break;
             case Step.Requirements:
                 // Cells 1 to 12 are lit only when the order needs that kind.
@@ -263,10 +269,10 @@ internal sealed class WorkshopTutorialUI {
                         kind < WorkshopOrdersSO.SLOT_COUNT;
                         kind++)
                     if (_round.Order.Needs(kind))
-                        Highlight((UnityEngine.RectTransform)_cells[kind].transform);
+                        Highlight((RectTransform)_cells[kind].transform);
                 break;
             case Step.Body: {
-                Highlight((UnityEngine.RectTransform)_cells[_bodySlot].transform);
+                Highlight((RectTransform)_cells[_bodySlot].transform);
                 var bodyPlace = _round.PlaceOfPiece(_bodyPiece);
                 // The resting piece is lit only when it is on a place and not held. Otherwise the
                 // ghost stands in if it is visible.
@@ -283,8 +289,8 @@ internal sealed class WorkshopTutorialUI {
                 Highlight(_sewing.NeedleIcon);
                 break;
             case Step.Sewing:
-                Highlight((UnityEngine.RectTransform)_cells[0].transform);
-                Highlight((UnityEngine.RectTransform)_cells[_bodySlot].transform);
+                Highlight((RectTransform)_cells[0].transform);
+                Highlight((RectTransform)_cells[_bodySlot].transform);
                 Highlight(_sewing.NeedleIcon);
                 Highlight(_sewing.Hint.rectTransform);
                 if (_sewing.HeldIcon.gameObject.activeInHierarchy)
@@ -292,10 +298,10 @@ internal sealed class WorkshopTutorialUI {
                 break;
             case Step.Scissors:
                 Highlight(_sewing.ScissorsIcon);
-                Highlight((UnityEngine.RectTransform)_cells[0].transform.parent);
+                Highlight((RectTransform)_cells[0].transform.parent);
                 break;
             case Step.Finish:
-                Highlight((UnityEngine.RectTransform)_cells[0].transform.parent);
+                Highlight((RectTransform)_cells[0].transform.parent);
                 break;
         }
         RepositionPanel();
@@ -308,7 +314,7 @@ internal sealed class WorkshopTutorialUI {
         // The panel is placed once per step, so it does not jump while holes move during a drag.
         if (_panelPlaced && _panelStep == _step)
             return;
-        var best = UnityEngine.Vector2.zero;
+        var best = Vector2.zero;
         var least = float.MaxValue;
         // Corners are tried in the order bottom-right, bottom-left, top-right, top-left. With a
         // 1920x1080 area centred on zero and a 300x120 panel, the bottom-right centre is
@@ -321,17 +327,17 @@ internal sealed class WorkshopTutorialUI {
                 x = area.xMax - size.x / 2f - margin;
             if (corner >= 2)
                 y = area.yMax - size.y / 2f - margin;
-            var candidate = new UnityEngine.Rect(
-                new UnityEngine.Vector2(x, y) - size / 2f, size);
+            var candidate = new Rect(
+                new Vector2(x, y) - size / 2f, size);
             // This is the summed intersection area with every hole, so a region where holes
             // overlap counts more than once.
             float overlap = 0f;
             foreach (var hole in _holes)
                 overlap +=
-                    UnityEngine.Mathf.Max(0f, UnityEngine.Mathf.Min(candidate.xMax, hole.xMax) -
-                        UnityEngine.Mathf.Max(candidate.xMin, hole.xMin)) *
-                    UnityEngine.Mathf.Max(0f, UnityEngine.Mathf.Min(candidate.yMax, hole.yMax) -
-                        UnityEngine.Mathf.Max(candidate.yMin, hole.yMin));
+                    Mathf.Max(0f, Mathf.Min(candidate.xMax, hole.xMax) -
+                        Mathf.Max(candidate.xMin, hole.xMin)) *
+                    Mathf.Max(0f, Mathf.Min(candidate.yMax, hole.yMax) -
+                        Mathf.Max(candidate.yMin, hole.yMin));
             // A strict comparison keeps the earlier corner on a tie, so bottom-right wins when
             // nothing is covered.
             if (overlap >= least) continue;
@@ -343,38 +349,38 @@ internal sealed class WorkshopTutorialUI {
         _panelStep = _step;
     }
 
-    private void Highlight(UnityEngine.RectTransform target) {
+    private void Highlight(RectTransform target) {
         target.GetWorldCorners(_corners);
         // Taking the min and max over all four corners keeps the hole axis-aligned even when the
         // target is rotated or scaled.
-        var first = (UnityEngine.Vector2)_area.InverseTransformPoint(_corners[0]);
+        var first = (Vector2)_area.InverseTransformPoint(_corners[0]);
         var last = first;
         for (int corner = 1; corner < _corners.Length; corner++) {
-            var point = (UnityEngine.Vector2)_area.InverseTransformPoint(_corners[corner]);
-            first = UnityEngine.Vector2.Min(first, point);
-            last = UnityEngine.Vector2.Max(last, point);
+            var point = (Vector2)_area.InverseTransformPoint(_corners[corner]);
+            first = Vector2.Min(first, point);
+            last = Vector2.Max(last, point);
         }
         // Each hole is padded by 9 units and clamped to the area, so a target at x 100..200 yields
         // a hole at 91..209.
-        first = UnityEngine.Vector2.Max(first -
-            UnityEngine.Vector2.one * 9f, _area.rect.min);
-        last = UnityEngine.Vector2.Min(last +
-            UnityEngine.Vector2.one * 9f, _area.rect.max);
+        first = Vector2.Max(first -
+            Vector2.one * 9f, _area.rect.min);
+        last = Vector2.Min(last +
+            Vector2.one * 9f, _area.rect.max);
         // A target entirely outside the area gives an empty rect and adds no hole.
         if (last.x > first.x && last.y > first.y)
-            _holes.Add(UnityEngine.Rect.MinMaxRect(
+            _holes.Add(Rect.MinMaxRect(
                 first.x, first.y, last.x, last.y));
     }
 
     internal bool BlocksPointer(
-        UnityEngine.Vector2 screen, UnityEngine.Camera camera
+        Vector2 screen, Camera camera
     ) {
-        UnityEngine.Vector2 local;
+        Vector2 local;
         // When inactive, or when the point cannot be mapped into the area, nothing is blocked.
-        if (!_active || !UnityEngine.RectTransformUtility.ScreenPointToLocalPointInRectangle(
+        if (!_active || !RectTransformUtility.ScreenPointToLocalPointInRectangle(
                 _area, screen, camera, out local))
             return false;
-        var panel = new UnityEngine.Rect(
+        var panel = new Rect(
             _panel.anchoredPosition - _panel.rect.size / 2f, _panel.rect.size);
         // The panel is tested before the holes, so a panel lying over a hole still blocks it.
         // Holes let input through and everything else is blocked.
@@ -384,7 +390,7 @@ internal sealed class WorkshopTutorialUI {
         return true;
     }
 
-    internal void DrawSpotlight(UnityEngine.UI.VertexHelper mesh) {
+    internal void DrawSpotlight(VertexHelper mesh) {
         mesh.Clear();
         if (!_active) return;
         _columns.Clear();
@@ -401,13 +407,13 @@ internal sealed class WorkshopTutorialUI {
         }
         _columns.Sort();
         _rows.Sort();
-        var dim = new UnityEngine.Color32(8, 7, 10, 206);
+        var dim = new Color32(8, 7, 10, 206);
         // The area is cut into a grid along every hole edge, and each cell is dimmed unless its
         // centre lies in some hole. This works for overlapping holes without any boolean geometry.
         // With one hole the grid is 3x3, giving eight dim quads and one clear cell.
         for (int column = 1; column < _columns.Count; column++) {
             for (int row = 1; row < _rows.Count; row++) {
-                var area = UnityEngine.Rect.MinMaxRect(
+                var area = Rect.MinMaxRect(
                     _columns[column - 1], _rows[row - 1],
                     _columns[column], _rows[row]);
                 // Repeated edges from touching or shared holes give zero-width cells, which are
@@ -422,47 +428,47 @@ internal sealed class WorkshopTutorialUI {
                 if (!clear) Quad(mesh, area, dim);
             }
         }
-        var gold = new UnityEngine.Color32(205, 166, 100, 235);
+        var gold = new Color32(205, 166, 100, 235);
         foreach (var hole in _holes)
             Frame(mesh, hole, gold);
         // The panel frame is grown by 1 unit on each side so its 1-unit lines sit just outside the
         // panel.
-        Frame(mesh, new UnityEngine.Rect(
+        Frame(mesh, new Rect(
             _panel.anchoredPosition - _panel.rect.size / 2f -
-                UnityEngine.Vector2.one,
-            _panel.rect.size + UnityEngine.Vector2.one * 2f), gold);
+                Vector2.one,
+            _panel.rect.size + Vector2.one * 2f), gold);
     }
 
     private static void Frame(
-        UnityEngine.UI.VertexHelper mesh,
-        UnityEngine.Rect rect,
-        UnityEngine.Color tint
+        VertexHelper mesh,
+        Rect rect,
+        Color tint
     ) {
         // Each edge is a 1-unit strip inside the rect, and the strips overlap at the corners.
-        Quad(mesh, new UnityEngine.Rect(
+        Quad(mesh, new Rect(
             rect.xMin, rect.yMin, rect.width, 1f), tint);
-        Quad(mesh, new UnityEngine.Rect(
+        Quad(mesh, new Rect(
             rect.xMin, rect.yMax - 1f, rect.width, 1f), tint);
-        Quad(mesh, new UnityEngine.Rect(
+        Quad(mesh, new Rect(
             rect.xMin, rect.yMin, 1f, rect.height), tint);
-        Quad(mesh, new UnityEngine.Rect(
+        Quad(mesh, new Rect(
             rect.xMax - 1f, rect.yMin, 1f, rect.height), tint);
     }
 
     private static void Quad(
-        UnityEngine.UI.VertexHelper mesh,
-        UnityEngine.Rect rect,
-        UnityEngine.Color tint
+        VertexHelper mesh,
+        Rect rect,
+        Color tint
     ) {
         var first = mesh.currentVertCount;
-        mesh.AddVert(new UnityEngine.Vector2(rect.xMin, rect.yMin),
-            tint, UnityEngine.Vector2.zero);
-        mesh.AddVert(new UnityEngine.Vector2(rect.xMin, rect.yMax),
-            tint, UnityEngine.Vector2.zero);
-        mesh.AddVert(new UnityEngine.Vector2(rect.xMax, rect.yMax),
-            tint, UnityEngine.Vector2.zero);
-        mesh.AddVert(new UnityEngine.Vector2(rect.xMax, rect.yMin),
-            tint, UnityEngine.Vector2.zero);
+        mesh.AddVert(new Vector2(rect.xMin, rect.yMin),
+            tint, Vector2.zero);
+        mesh.AddVert(new Vector2(rect.xMin, rect.yMax),
+            tint, Vector2.zero);
+        mesh.AddVert(new Vector2(rect.xMax, rect.yMax),
+            tint, Vector2.zero);
+        mesh.AddVert(new Vector2(rect.xMax, rect.yMin),
+            tint, Vector2.zero);
         // The two triangles share the diagonal from first to first + 2 and cover the quad.
         mesh.AddTriangle(first, first + 1, first + 2);
         mesh.AddTriangle(first, first + 2, first + 3);
