@@ -229,10 +229,10 @@ public sealed class WorkshopIllustrationUI : MaskableGraphic
         for (int p = 0; p < points.Length; p++)
         {
             // Even points lie on the outer radius and odd ones at 46% of it.
-            float current = radius * (p % 2 == 0 ? 1 : 0.46f);
+            float pointRadius = radius * (p % 2 == 0 ? 1 : 0.46f);
             // Starts at the top (90°) and steps 36°, which gives five tips.
             float angle = Mathf.PI * 0.5f + p * Mathf.PI / 5;
-            points[p] = area.center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * current;
+            points[p] = area.center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * pointRadius;
             mesh.AddVert(points[p], color, Vector2.zero);
         }
         // Fan from the centre. The modulo wraps the last triangle back to the first point.
@@ -254,8 +254,8 @@ public sealed class WorkshopIllustrationUI : MaskableGraphic
         Vector2[] shape = SHAPES[shapeIndex];
         int firstVertex = mesh.currentVertCount;
         foreach (Vector2 point in shape) mesh.AddVert(Point(point), SKIN, Vector2.zero);
-        int[] slots = TRIANGLES[shapeIndex];
-        for (int i = 0; i < slots.Length; i += 3) mesh.AddTriangle(firstVertex + slots[i], firstVertex + slots[i + 1], firstVertex + slots[i + 2]);
+        int[] triangles = TRIANGLES[shapeIndex];
+        for (int i = 0; i < triangles.Length; i += 3) mesh.AddTriangle(firstVertex + triangles[i], firstVertex + triangles[i + 1], firstVertex + triangles[i + 2]);
         // The outline goes on after the fill so it stays on top, and its width equals scale.
         for (int e = 0; e < shape.Length; e++) Stroke(mesh, Point(shape[e]), Point(shape[(e + 1) % shape.Length]), scale, INK);
         Vector2 stitch = new Vector2(6, -7);

@@ -182,7 +182,7 @@ public sealed class WorkshopRound
 
     public int EmptyLoosePlace() => _places.IndexOf(-1, LOOSE);
 
-    // --- свчи ---
+    // --- свечи ---
     public int CandleValue(int candle, string id)
     {
         int v = 0;
@@ -248,12 +248,12 @@ public sealed class WorkshopRound
     {
         if (!CanArrange || IsLocked(slot) || PartAt(slot) == null || slot < 0 || slot >= BOWLS)
             return false;
-        bool was = FitsBody(slot, slot, _bodyOffsets[slot]);
+        bool fitted = FitsBody(slot, slot, _bodyOffsets[slot]);
         // DeltaAngle keeps the offset within -180..180, so 170 + 30 becomes -160.
         _bodyOffsets[slot] = Mathf.DeltaAngle(0f, _bodyOffsets[slot] + degrees);
         // When the fit does not change, the new offset is kept anyway, but the method returns
         // false and skips the recount.
-        if (was == FitsBody(slot, slot, _bodyOffsets[slot])) return false;
+        if (fitted == FitsBody(slot, slot, _bodyOffsets[slot])) return false;
         UpdateRitual();
         return true;
     }
@@ -313,9 +313,9 @@ public sealed class WorkshopRound
     {
         // One star if any customer piece or the head is not fitted in a body slot and joined to
         // BODY by complete seams.
-        for (int head = _firstCustomerPiece; head <= _head; head++)
+        for (int piece = _firstCustomerPiece; piece <= _head; piece++)
         {
-            int at = _places.IndexOf(head);
+            int at = _places.IndexOf(piece);
             // A piece that sits outside the body slots also scores one star.
             if (at < 0 || at >= BOWLS || !FitsBody(at, at, _bodyOffsets[at])) return 1;
             while (at != BODY)

@@ -295,20 +295,20 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
                 point.y + Mathf.Sign(position.y) * half.y, -margin.y, margin.y);
             if (Mathf.Abs(x) > margin.x)
                 x = point.x - side * away;
-            // Grip directions are only set for these candles when there are exactly 7. Otherwise
-            // it stays zero.
-            var grip = Vector2.zero;
+            // Note sides are only set for these candles when there are exactly 7. Otherwise the
+            // side stays zero.
+            var noteSide = Vector2.zero;
             if (count == 7)
             {
                 if (i == 0)
-                    grip = Vector2.right;
+                    noteSide = Vector2.right;
                 if (i == 1)
-                    grip = Vector2.down;
+                    noteSide = Vector2.down;
                 if (i == 3 || i == 4)
-                    grip = new Vector2(side, 0.4f);
+                    noteSide = new Vector2(side, 0.4f);
             }
             var bowl = new Vector2(Mathf.Clamp(x, -margin.x, margin.x), y);
-            cell.PositionBowl(point, bowl - point, outerScale, grip);
+            cell.PositionBowl(point, bowl - point, outerScale, noteSide);
         }
         _number.text =
             $"Заказ {_orderIndex + 1} / {_orders.OrderCount}";
@@ -661,21 +661,21 @@ public sealed class WorkshopUI : MonoBehaviour, IPointerClickHandler
             ViewAt(place).transform;
         var local = parent.InverseTransformPoint(
             target.TransformPoint(target.rect.center));
-        var half = parent.rect;
+        var bounds = parent.rect;
         var x = Mathf.Clamp(local.x,
-            half.xMin + _tooltip.rect.width * 0.5f,
-            half.xMax - _tooltip.rect.width * 0.5f);
+            bounds.xMin + _tooltip.rect.width * 0.5f,
+            bounds.xMax - _tooltip.rect.width * 0.5f);
         var y = local.y + target.rect.height *
             target.lossyScale.y / parent.lossyScale.y * 0.5f +
             _tooltip.rect.height * 0.5f + 5f;
         // If the tooltip would cross the top of the parent above the target, it is placed below
         // the target instead. Both results are then clamped into the parent.
-        if (y + _tooltip.rect.height * 0.5f > half.yMax)
+        if (y + _tooltip.rect.height * 0.5f > bounds.yMax)
             y = local.y - _tooltip.rect.height * 0.5f -
                 target.rect.height * 0.5f;
         _tooltip.localPosition = new Vector3(x,
-            Mathf.Clamp(y, half.yMin + _tooltip.rect.height * 0.5f,
-                half.yMax - _tooltip.rect.height * 0.5f), 0f);
+            Mathf.Clamp(y, bounds.yMin + _tooltip.rect.height * 0.5f,
+                bounds.yMax - _tooltip.rect.height * 0.5f), 0f);
     }
     internal void HideTooltip()
     {
